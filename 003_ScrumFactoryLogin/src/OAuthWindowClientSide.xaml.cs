@@ -29,7 +29,7 @@ namespace ScrumFactory.Login
             this.Title = provider.ProviderName;
             // Set before showing, so Hidden, unlike Collapsed, reserves the message's space and
             // the window won't resize on failure.
-            this.badLogin.Text = string.Format(Properties.Resources.bad_login, provider.ProviderName);
+            this.badLogin.Text = string.Format(Properties.Resources.Factory_could_not_validate_credentials, provider.ProviderName);
             this.badLogin.Visibility = Visibility.Hidden;
             this.ShowDialog();
         }

@@ -1,0 +1,9 @@
+using System.ComponentModel.Composition;
+
+namespace ScrumFactory.Team.ViewModel
+{
+    [Export]
+    public class PendingMembershipsListViewModel
+    {
+    }
+}
