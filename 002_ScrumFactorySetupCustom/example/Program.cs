@@ -21,17 +21,17 @@ namespace ScrumFactory.Setup.Example
             parameters.TryGetValue("TARGETVDIR", out vdir);
             parameters.TryGetValue("TARGETDIR", out dir);
             Program host = (Program)ApplicationHost.CreateApplicationHost(typeof(Program), "/" + vdir, Path.GetFullPath(dir ?? "."));
-            return host.Run(args);
+            return host.Run(parameters, Array.IndexOf(args, "/u") >= 0);
         }
 
-        public int Run(string[] args)
+        public int Run(Dictionary<string, string> parameters, bool uninstall)
         {
             Installer installer = new Installer();
             installer.Context = new InstallContext();
-            foreach (KeyValuePair<string, string> parameter in Parse(args))
+            foreach (KeyValuePair<string, string> parameter in parameters)
                 installer.Context.Parameters[parameter.Key] = parameter.Value;
             IDictionary state = new Hashtable();
-            if (Array.IndexOf(args, "/u") >= 0)
+            if (uninstall)
             {
                 installer.Uninstall(state);
                 return 0;
