@@ -47,7 +47,7 @@ namespace ScrumFactory.Login
                 if (!provider.GetAuthorizationToken(e.Uri, doc.Title))
                     return;
             }
-            catch (Exception ex) { /*provider.GetAuthorizationToken dispara exceçao se a janela for fechada antes da validação*/ }
+            catch (Exception) { /*provider.GetAuthorizationToken dispara exceçao se a janela for fechada antes da validação*/ return; }
 
             provider.GetAccesToken();
             this.Close();
