@@ -130,7 +130,6 @@ namespace ScrumFactory.Setup.Custom
                     else
                     {
                         string[] bindingStr = serverBindings[0].ToString().Split(':');
-                        string DomainName = bindingStr[0];
                         string Port = bindingStr[1];
                         string HostName = bindingStr[2];
                         if(HostName.Length==0)
